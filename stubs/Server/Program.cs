@@ -31,7 +31,7 @@ namespace EbysServerStub
                     body = Encoding.UTF8.GetBytes(string.Join("|", Directory.GetFiles(folder, "*.dll")
                         .Select(f => Path.GetFileName(f) + "," + FileVersionInfo.GetVersionInfo(f).FileVersion + "," + baseUrl)));
                 }
-                else if (name.Length > 0 && File.Exists(path))
+                else if (File.Exists(path))
                 {
                     body = File.ReadAllBytes(path);
                 }
