@@ -21,13 +21,15 @@ namespace Lorvinex.Ebdys.Client.Notifier.Tests
         private readonly string temp = Path.Combine(Path.GetTempPath(), "notifier-test-" + Guid.NewGuid().ToString("N"));
         private readonly string localDlls;
         private readonly string log;
+        private readonly string settingsFile;
         private Process server;
 
         public NotifierTests()
         {
             localDlls = Path.Combine(temp, "EbysNotifier");
             log = Path.Combine(temp, "EbysNotifier.log");
-            Directory.CreateDirectory(Path.Combine(temp, "Ebdys"));
+            settingsFile = Path.Combine(temp, "Ebdys", "NotifierSettings.dat");
+            Directory.CreateDirectory(Path.GetDirectoryName(settingsFile));
         }
 
         public void Dispose()
@@ -48,7 +50,7 @@ namespace Lorvinex.Ebdys.Client.Notifier.Tests
         {
             if (settings != null)
             {
-                File.WriteAllText(Path.Combine(temp, "Ebdys", "NotifierSettings.dat"), settings);
+                File.WriteAllText(settingsFile, settings);
             }
 
             Assert.Contains("ERROR " + code, Run(code));
@@ -93,8 +95,7 @@ namespace Lorvinex.Ebdys.Client.Notifier.Tests
 
         private void WriteSettings(int port)
         {
-            File.WriteAllText(Path.Combine(temp, "Ebdys", "NotifierSettings.dat"),
-                "http://127.0.0.1:" + port + "/\nunused\nTestDomain\n");
+            File.WriteAllText(settingsFile, "http://127.0.0.1:" + port + "/\nunused\nTestDomain\n");
         }
 
         private static int FreePort()
