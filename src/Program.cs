@@ -104,7 +104,7 @@ namespace Lorvinex.Ebdys.Client.Notifier
                 #region DllInfo
 
                 var webClient = new WebClient();
-                var dllInfos = (string) null;
+                string dllInfos = null;
                 try
                 {
                     dllInfos = webClient.DownloadString(ashxUrl + "?command=getNotifierDllNameAndVersionAndUrl");
@@ -190,7 +190,7 @@ namespace Lorvinex.Ebdys.Client.Notifier
                     var downloadTheDll = false;
                     if (File.Exists(localDllPath))
                     {
-                        var localDllFileVersionInfo = (FileVersionInfo) null;
+                        FileVersionInfo localDllFileVersionInfo = null;
                         try
                         {
                             localDllFileVersionInfo = FileVersionInfo.GetVersionInfo(localDllPath);
