@@ -306,8 +306,8 @@ namespace Lorvinex.Ebdys.Client.Notifier
                 {
                     _container = new CompositionContainer(aggregateCatalog,
                         CompositionOptions.DisableSilentRejection);
-                    AttributedModelServices.ComposeParts(_container);
-                    AttributedModelServices.ComposeParts(_container, composition);
+                    _container.ComposeParts();
+                    _container.ComposeParts(composition);
                 }
                 catch (Exception ex)
                 {
