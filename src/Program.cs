@@ -260,8 +260,7 @@ namespace Lorvinex.Ebdys.Client.Notifier
                     // EBYS Client tarafından geçilen parametrelerden EbysNotifierInfo objesi dönüştürülmeye çalışıyordu ve hataya düşüyordu.
                     // Bu projede ilişkin Lorvinex.Ebdys.Client.Type dll'i olmadığı için dll'in zip'li halini indirip .dll uzantılı güncelliyorum.
 
-                    var dllClientPath = Path.Combine(localDllFolderPath,
-                        Path.GetFileNameWithoutExtension("Lorvinex.Ebdys.Client.Types.dll") + ".dll");
+                    var dllClientPath = Path.Combine(localDllFolderPath, "Lorvinex.Ebdys.Client.Types.dll");
                     if (!File.Exists(dllClientPath))
                     {
                         try
